@@ -239,7 +239,7 @@ namespace Bradevex
             string json = "{\"message\":\"" + JsonText(msg) + "\","
                         + "\"email\":\"" + JsonText(who) + "\","
                         + "\"details\":\"" + JsonText(Diagnostics()) + "\"}";
-            string url = Brand.FeedbackUrlOverride ?? "https://app.example/feedback";
+            string url = Brand.FeedbackUrlOverride ?? Brand.FeedbackUrl;
             // Set before the work is queued so a second click, Enter or the Leave check cannot
             // start another send or re-validate while one is pending.
             sending = true;
@@ -311,7 +311,7 @@ namespace Bradevex
             {
                 failed = true;
                 head.Text = L.T("We couldn't send it.");
-                sub.Text = L.F("Nothing is lost. Check your connection and try again, or copy the report and email it to {0}.", "support@app.example");
+                sub.Text = L.F("Nothing is lost. Check your connection and try again, or copy the report and email it to {0}.", Brand.SupportEmail);
                 body.ReadOnly = mail.ReadOnly = false;
                 copy.Text = L.T("Copy report"); copy.Visible = true;
                 // Fields are unlocked again so the user can edit and retry; the button stays off

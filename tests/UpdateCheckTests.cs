@@ -1,0 +1,82 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Bradevex;
+using Xunit;
+
+public class UpdateCheckTests
+{
+    [Fact]
+    public void FindsANewerVersion()
+    {
+        object[] r = Check(200, "{\"version\":\"1.2.0\",\"url\":\"http://127.0.0.1/dl\"}");
+        Assert.Equal(new object[] { UpdateCheck.Verdict.Newer, "1.2.0", "http://127.0.0.1/dl" }, r);
+    }
+
+    // Part by part as numbers: 10 is above 1 (1.1.10 read as a decimal would tie with 1.1.1).
+    [Theory]
+    [InlineData("1.1.1", false)]
+    [InlineData("1.0.9", false)]
+    [InlineData("1.1.10", true)]
+    public void ComparesNumerically(string served, bool newer)
+    {
+        Assert.Equal(newer ? UpdateCheck.Verdict.Newer : UpdateCheck.Verdict.UpToDate, Check(200, "{\"version\":\"" + served + "\",\"url\":\"u\"}")[0]);
+    }
+
+    // Status 0: nothing listens on the port.
+    [Theory]
+    [InlineData(0, "")]
+    [InlineData(200, "not json")]
+    [InlineData(200, "{\"version\":\"one.two\"}")]
+    [InlineData(500, "{\"version\":\"9.0.0\"}")]
+    public void FailsOnABadAnswer(int status, string body)
+    {
+        Assert.Equal(UpdateCheck.Verdict.Failed, Check(status, body)[0]);
+    }
+
+    static object[] Check(int status, string body)
+    {
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        string prefix = "http://127.0.0.1:" + port + "/";
+        HttpListener server = new HttpListener();
+        if (status > 0)
+        {
+            server.Prefixes.Add(prefix);
+            server.Start();
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                try
+                {
+                    HttpListenerContext c = server.GetContext();
+                    byte[] b = Encoding.UTF8.GetBytes(body);
+                    c.Response.StatusCode = status;
+                    c.Response.OutputStream.Write(b, 0, b.Length);
+                    c.Response.Close();
+                }
+                catch { }
+            });
+        }
+        UpdateCheck.VersionUrlOverride = prefix + "version";
+        try
+        {
+            object[] got = null;
+            ManualResetEvent done = new ManualResetEvent(false);
+            UpdateCheck.CheckNow(delegate(UpdateCheck.Verdict v, string latest, string url)
+            {
+                got = new object[] { v, latest, url };
+                done.Set();
+            });
+            Assert.True(done.WaitOne(30000));
+            return got;
+        }
+        finally
+        {
+            UpdateCheck.VersionUrlOverride = null;
+            server.Close();
+        }
+    }
+}
