@@ -1,8 +1,4 @@
 using System;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -13,51 +9,15 @@ namespace Bradevex.Tests
     [Collection("License")]
     public class LicenseTests
     {
-        // The provider's stand-in: answers every request with one status and body, and keeps the
-        // last request's path and body.
+        // Points the provider at a fake service for the length of a using block.
         sealed class Fake : IDisposable
         {
-            readonly HttpListener http = new HttpListener();
-            public readonly ManualResetEvent Answered = new ManualResetEvent(false);
-            public string Path, Body;
-
-            public Fake(int status, string answer)
-            {
-                string url = "http://127.0.0.1:" + FreePort();
-                http.Prefixes.Add(url + "/");
-                http.Start();
-                Provider.BaseOverride = url;
-                new Thread(delegate()
-                {
-                    try
-                    {
-                        while (true)
-                        {
-                            HttpListenerContext c = http.GetContext();
-                            using (StreamReader r = new StreamReader(c.Request.InputStream)) Body = r.ReadToEnd();
-                            Path = c.Request.Url.AbsolutePath;
-                            byte[] b = Encoding.UTF8.GetBytes(answer);
-                            c.Response.StatusCode = status;
-                            c.Response.ContentLength64 = b.Length;
-                            c.Response.OutputStream.Write(b, 0, b.Length);
-                            c.Response.Close();
-                            Answered.Set();
-                        }
-                    }
-                    catch { }
-                }) { IsBackground = true }.Start();
-            }
-
-            public void Dispose() { http.Close(); Provider.BaseOverride = null; }
-        }
-
-        static int FreePort()
-        {
-            TcpListener t = new TcpListener(IPAddress.Loopback, 0);
-            t.Start();
-            int p = ((IPEndPoint)t.LocalEndpoint).Port;
-            t.Stop();
-            return p;
+            readonly FakeServer server;
+            public Fake(int status, string answer) { server = new FakeServer(status, answer); Provider.BaseOverride = server.Url; }
+            public string Path { get { return server.Path; } }
+            public string Body { get { return server.Body; } }
+            public ManualResetEvent Answered { get { return server.Answered; } }
+            public void Dispose() { server.Dispose(); Provider.BaseOverride = null; }
         }
 
         static RegistryKey Store() { return Registry.CurrentUser.CreateSubKey(@"Software\Bradevex"); }
@@ -84,7 +44,7 @@ namespace Bradevex.Tests
             string instance;
             if (status == 0)
             {
-                Provider.BaseOverride = "http://127.0.0.1:" + FreePort();
+                Provider.BaseOverride = FakeServer.Nowhere;
                 try { Assert.Equal(want, Provider.Activate(key, out instance).ToString()); }
                 finally { Provider.BaseOverride = null; }
                 return;

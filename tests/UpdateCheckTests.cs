@@ -1,8 +1,6 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Bradevex;
+using Bradevex.Tests;
 using Xunit;
 
 public class UpdateCheckTests
@@ -37,46 +35,23 @@ public class UpdateCheckTests
 
     static object[] Check(int status, string body)
     {
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        string prefix = "http://127.0.0.1:" + port + "/";
-        HttpListener server = new HttpListener();
-        if (status > 0)
+        // Status 0: nothing listens there.
+        using (FakeServer server = status > 0 ? new FakeServer(status, body) : null)
         {
-            server.Prefixes.Add(prefix);
-            server.Start();
-            ThreadPool.QueueUserWorkItem(delegate
+            UpdateCheck.VersionUrlOverride = (server != null ? server.Url : FakeServer.Nowhere) + "/version";
+            try
             {
-                try
+                object[] got = null;
+                ManualResetEvent done = new ManualResetEvent(false);
+                UpdateCheck.CheckNow(delegate(UpdateCheck.Verdict v, string latest, string url)
                 {
-                    HttpListenerContext c = server.GetContext();
-                    byte[] b = Encoding.UTF8.GetBytes(body);
-                    c.Response.StatusCode = status;
-                    c.Response.OutputStream.Write(b, 0, b.Length);
-                    c.Response.Close();
-                }
-                catch { }
-            });
-        }
-        UpdateCheck.VersionUrlOverride = prefix + "version";
-        try
-        {
-            object[] got = null;
-            ManualResetEvent done = new ManualResetEvent(false);
-            UpdateCheck.CheckNow(delegate(UpdateCheck.Verdict v, string latest, string url)
-            {
-                got = new object[] { v, latest, url };
-                done.Set();
-            });
-            Assert.True(done.WaitOne(30000));
-            return got;
-        }
-        finally
-        {
-            UpdateCheck.VersionUrlOverride = null;
-            server.Close();
+                    got = new object[] { v, latest, url };
+                    done.Set();
+                });
+                Assert.True(done.WaitOne(30000));
+                return got;
+            }
+            finally { UpdateCheck.VersionUrlOverride = null; }
         }
     }
 }
