@@ -209,7 +209,9 @@ namespace Bradevex
     /// <summary>Tooltips for the settings page's icon-only buttons.</summary>
     class Tip : IDisposable
     {
-        private readonly ToolTip tip = new ToolTip();
+        // Shown even while the window isn't the active one: it is often opened from the tray
+        // while another app keeps the focus.
+        private readonly ToolTip tip = new ToolTip { ShowAlways = true };
         public void Attach(Control c, string text) { tip.SetToolTip(c, text); }
         public void Dispose() { tip.Dispose(); }
     }

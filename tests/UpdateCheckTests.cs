@@ -1,57 +1,58 @@
 using System.Threading;
-using Bradevex;
-using Bradevex.Tests;
 using Xunit;
 
-public class UpdateCheckTests
+namespace Bradevex.Tests
 {
-    [Fact]
-    public void FindsANewerVersion()
+    public class UpdateCheckTests
     {
-        object[] r = Check(200, "{\"version\":\"1.2.0\",\"url\":\"http://127.0.0.1/dl\"}");
-        Assert.Equal(new object[] { UpdateCheck.Verdict.Newer, "1.2.0", "http://127.0.0.1/dl" }, r);
-    }
-
-    // Part by part as numbers: 10 is above 1 (1.1.10 read as a decimal would tie with 1.1.1).
-    [Theory]
-    [InlineData("1.1.1", false)]
-    [InlineData("1.0.9", false)]
-    [InlineData("1.1.10", true)]
-    public void ComparesNumerically(string served, bool newer)
-    {
-        Assert.Equal(newer ? UpdateCheck.Verdict.Newer : UpdateCheck.Verdict.UpToDate, Check(200, "{\"version\":\"" + served + "\",\"url\":\"u\"}")[0]);
-    }
-
-    // Status 0: nothing listens on the port.
-    [Theory]
-    [InlineData(0, "")]
-    [InlineData(200, "not json")]
-    [InlineData(200, "{\"version\":\"one.two\"}")]
-    [InlineData(500, "{\"version\":\"9.0.0\"}")]
-    public void FailsOnABadAnswer(int status, string body)
-    {
-        Assert.Equal(UpdateCheck.Verdict.Failed, Check(status, body)[0]);
-    }
-
-    static object[] Check(int status, string body)
-    {
-        // Status 0: nothing listens there.
-        using (FakeServer server = status > 0 ? new FakeServer(status, body) : null)
+        [Fact]
+        public void FindsANewerVersion()
         {
-            UpdateCheck.VersionUrlOverride = (server != null ? server.Url : FakeServer.Nowhere) + "/version";
-            try
+            object[] r = Check(200, "{\"version\":\"1.2.0\",\"url\":\"http://127.0.0.1/dl\"}");
+            Assert.Equal(new object[] { UpdateCheck.Verdict.Newer, "1.2.0", "http://127.0.0.1/dl" }, r);
+        }
+
+        // Part by part as numbers: 10 is above 1 (1.1.10 read as a decimal would tie with 1.1.1).
+        [Theory]
+        [InlineData("1.1.1", false)]
+        [InlineData("1.0.9", false)]
+        [InlineData("1.1.10", true)]
+        public void ComparesNumerically(string served, bool newer)
+        {
+            Assert.Equal(newer ? UpdateCheck.Verdict.Newer : UpdateCheck.Verdict.UpToDate, Check(200, "{\"version\":\"" + served + "\",\"url\":\"u\"}")[0]);
+        }
+
+        // Status 0: nothing listens on the port.
+        [Theory]
+        [InlineData(0, "")]
+        [InlineData(200, "not json")]
+        [InlineData(200, "{\"version\":\"one.two\"}")]
+        [InlineData(500, "{\"version\":\"9.0.0\"}")]
+        public void FailsOnABadAnswer(int status, string body)
+        {
+            Assert.Equal(UpdateCheck.Verdict.Failed, Check(status, body)[0]);
+        }
+
+        static object[] Check(int status, string body)
+        {
+            // Status 0: nothing listens there.
+            using (FakeServer server = status > 0 ? new FakeServer(status, body) : null)
             {
-                object[] got = null;
-                ManualResetEvent done = new ManualResetEvent(false);
-                UpdateCheck.CheckNow(delegate(UpdateCheck.Verdict v, string latest, string url)
+                UpdateCheck.VersionUrlOverride = (server != null ? server.Url : FakeServer.Nowhere) + "/version";
+                try
                 {
-                    got = new object[] { v, latest, url };
-                    done.Set();
-                });
-                Assert.True(done.WaitOne(30000));
-                return got;
+                    object[] got = null;
+                    ManualResetEvent done = new ManualResetEvent(false);
+                    UpdateCheck.CheckNow(delegate(UpdateCheck.Verdict v, string latest, string url)
+                    {
+                        got = new object[] { v, latest, url };
+                        done.Set();
+                    });
+                    Assert.True(done.WaitOne(30000));
+                    return got;
+                }
+                finally { UpdateCheck.VersionUrlOverride = null; }
             }
-            finally { UpdateCheck.VersionUrlOverride = null; }
         }
     }
 }
