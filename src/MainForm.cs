@@ -110,6 +110,13 @@ namespace Bradevex
             base.WndProc(ref m);
         }
 
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            // Escape closes an open language list, the same as a click anywhere else does.
+            if (keyData == Keys.Escape && page.CloseDropdown()) return true;
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             // Closing keeps the program protecting from the tray, unless it is asked to quit or
