@@ -33,6 +33,24 @@ namespace Bradevex.Tests
         }
 
         [Fact]
+        public void SendIsDimmedUntilSomethingIsTypedThenSpaceSends()
+        {
+            using (FakeServer server = new FakeServer(200, "{\"ok\":true}"))
+            using (FeedbackModal f = Feedback(server.Url + "/feedback", "  ", ""))
+            {
+                Control send = User.Text(f, "Send");
+                Assert.False(send.Enabled);
+                User.Call(send, "OnKeyDown", new KeyEventArgs(Keys.Space));
+                Assert.False(server.Answered.WaitOne(300));
+                User.Of(f, "TextBox")[0].Text = "Hello";
+                Assert.True(send.Enabled);
+                User.Call(send, "OnKeyDown", new KeyEventArgs(Keys.Space));
+                Assert.True(server.Answered.WaitOne(10000));
+            }
+            Brand.FeedbackUrlOverride = null;
+        }
+
+        [Fact]
         public void AnIncompleteEmailStopsTheSend()
         {
             using (FakeServer server = new FakeServer(200, "{\"ok\":true}"))

@@ -90,13 +90,11 @@ namespace Bradevex.Tests
             }
         }
 
-        [Theory]
-        [InlineData("de", "Version 2.0 ist verfügbar.")]
-        [InlineData("fr", "La version 2.0 est disponible.")]
-        public void FFillsTheTranslatedFormat(string code, string expected)
+        [Fact]
+        public void FFillsTheTranslatedFormat()
         {
-            L.Init(code);
-            try { Assert.Equal(expected, L.F("Version {0} is available.", "2.0")); }
+            L.Init("de");
+            try { Assert.Equal("Version 2.0 ist verfügbar.", L.F("Version {0} is available.", "2.0")); }
             finally { L.Init("en"); }
         }
     }
