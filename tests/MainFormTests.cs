@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -136,9 +137,17 @@ namespace Bradevex.Tests
                 f.Close();
                 Assert.False(f.Visible);
                 Assert.False(f.IsDisposed);
+                // The tray icon's menu opens the window again, and quits whatever the setting.
+                ToolStripItemCollection menu = ((NotifyIcon)typeof(MainForm).GetField("tray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f)).ContextMenuStrip.Items;
+                menu[0].PerformClick();
+                Assert.True(f.Visible);
+                menu[1].PerformClick();
+                Assert.True(f.IsDisposed);
+            }
+            using (MainForm f = Open())
+            {
                 f.TrayOnClose = false;
-                f.Show();
-                // The page's back arrow closes the window the same way.
+                // The page's back arrow closes the window the same way as its close box.
                 User.Click(User.Of(f, "BackArrow")[0]);
                 Assert.True(User.Pump(delegate { return f.IsDisposed; }));
             }
