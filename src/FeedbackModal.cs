@@ -357,7 +357,7 @@ namespace Bradevex
             Layout2();
         }
 
-        private static string JsonText(string s)
+        internal static string JsonText(string s)
         {
             StringBuilder sb = new StringBuilder();
             // A null input gives an empty string.

@@ -159,19 +159,7 @@ namespace Bradevex
             catch { return 0; }
         }
 
-        /// <summary>
-        /// A JSON string literal, quotes included.
-        /// </summary>
-        private static string Str(string s)
-        {
-            StringBuilder sb = new StringBuilder("\"");
-            foreach (char c in s)
-            {
-                if (c == '"' || c == '\\') sb.Append('\\').Append(c);
-                else if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                else sb.Append(c);
-            }
-            return sb.Append('"').ToString();
-        }
+        // A JSON string literal, quotes included, escaped the way the feedback report's are.
+        private static string Str(string s) { return "\"" + FeedbackModal.JsonText(s) + "\""; }
     }
 }

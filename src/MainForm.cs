@@ -199,17 +199,20 @@ namespace Bradevex
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(RunKey)) return k == null ? null : k.GetValue("Bradevex") as string;
         }
 
+        // On writes this copy's command into the Run value; off removes it.
+        private static void SetRun(bool on)
+        {
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey))
+            {
+                if (on) k.SetValue("Bradevex", RunCommand);
+                else k.DeleteValue("Bradevex", false);
+            }
+        }
+
         public bool StartWithWindows
         {
             get { return RunValue() != null; }
-            set
-            {
-                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey))
-                {
-                    if (value) k.SetValue("Bradevex", RunCommand);
-                    else k.DeleteValue("Bradevex", false);
-                }
-            }
+            set { SetRun(value); }
         }
 
         public bool StartsWithWindows
@@ -227,7 +230,7 @@ namespace Bradevex
                 folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs", "Startup");
             string lnk = Path.Combine(folder, "Bradevex.lnk");
             if (!File.Exists(lnk)) return;
-            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey)) k.SetValue("Bradevex", RunCommand);
+            SetRun(true);
             File.Delete(lnk);
         }
 
@@ -238,7 +241,7 @@ namespace Bradevex
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(SettingsKey))
             {
                 if (k.GetValue("AutostartDefaulted") != null) return;
-                using (RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKey)) run.SetValue("Bradevex", RunCommand);
+                SetRun(true);
                 k.SetValue("AutostartDefaulted", 1, RegistryValueKind.DWord);
             }
         }
@@ -248,7 +251,7 @@ namespace Bradevex
             if (AppPackage.Packaged) return;
             string now = RunValue();
             if (now == null || now == RunCommand) return;
-            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey)) k.SetValue("Bradevex", RunCommand);
+            SetRun(true);
         }
 
         // ---------- views ---------------------------------------------------
@@ -266,7 +269,12 @@ namespace Bradevex
             BeginInvoke((MethodInvoker)page.Rebuild);
         }
 
-        public string AlwaysStatus(string app) { return Running(app).Length > 0 ? L.T("running") : L.T("not running"); }
+        public string AlwaysStatus(string app)
+        {
+            Process[] running = Running(app);
+            foreach (Process p in running) p.Dispose();
+            return running.Length > 0 ? L.T("running") : L.T("not running");
+        }
 
         public Image AlwaysIcon(string app)
         {
