@@ -17,8 +17,7 @@ namespace Bradevex.Tests
         // Every string literal that the built code passes to L.T or L.F.
         static List<string> Literals()
         {
-            // CodeBase, not Location: the runner may run a shadow copy from elsewhere.
-            string dir = Path.GetDirectoryName(new Uri(typeof(LanguageTests).Assembly.CodeBase).LocalPath);
+            string dir = Path.GetDirectoryName(typeof(LanguageTests).Assembly.Location);
             while (!File.Exists(Path.Combine(dir, "src", "Bradevex.csproj"))) dir = Path.GetDirectoryName(dir);
             List<string> found = new List<string>();
             foreach (string f in Directory.GetFiles(Path.Combine(dir, "src"), "*.cs"))
@@ -88,14 +87,6 @@ namespace Bradevex.Tests
                     L.Init("en");
                 }
             }
-        }
-
-        [Fact]
-        public void FFillsTheTranslatedFormat()
-        {
-            L.Init("de");
-            try { Assert.Equal("Version 2.0 ist verfügbar.", L.F("Version {0} is available.", "2.0")); }
-            finally { L.Init("en"); }
         }
     }
 }

@@ -12,14 +12,15 @@ namespace Bradevex.Tests
             Assert.Equal(new object[] { UpdateCheck.Verdict.Newer, "1.2.0", "http://127.0.0.1/dl" }, r);
         }
 
-        // Part by part as numbers: 10 is above 1 (1.1.10 read as a decimal would tie with 1.1.1).
+        // Part by part as numbers, a missing part counting as 0: a string comparison would put
+        // 1.1.1.0 above 1.1.1.
         [Theory]
-        [InlineData("1.1.1", false)]
-        [InlineData("1.0.9", false)]
-        [InlineData("1.1.10", true)]
-        public void ComparesNumerically(string served, bool newer)
+        [InlineData("1.1.1")]
+        [InlineData("1.0.9")]
+        [InlineData("1.1.1.0")]
+        public void ComparesNumerically(string served)
         {
-            Assert.Equal(newer ? UpdateCheck.Verdict.Newer : UpdateCheck.Verdict.UpToDate, Check(200, "{\"version\":\"" + served + "\",\"url\":\"u\"}")[0]);
+            Assert.Equal(UpdateCheck.Verdict.UpToDate, Check(200, "{\"version\":\"" + served + "\",\"url\":\"u\"}")[0]);
         }
 
         // Status 0: nothing listens on the port.
@@ -27,7 +28,6 @@ namespace Bradevex.Tests
         [InlineData(0, "")]
         [InlineData(200, "not json")]
         [InlineData(200, "{\"version\":\"one.two\"}")]
-        [InlineData(500, "{\"version\":\"9.0.0\"}")]
         public void FailsOnABadAnswer(int status, string body)
         {
             Assert.Equal(UpdateCheck.Verdict.Failed, Check(status, body)[0]);

@@ -1,6 +1,8 @@
 /* Stand-in for Windows: Mono on Linux has no user32, gdi32, dwmapi or kernel32. This library
  * answers each function that Bradevex calls as Windows does when the call succeeds, so the
  * program's own code runs unchanged. Nothing here reaches a real window: it is not Windows.
+ * The process is unpackaged, unless the environment variable STUB_PACKAGE_FULL_NAME names a
+ * package: then GetCurrentPackageFullName answers as for a Store copy.
  * Built by src/Bradevex.csproj with `cc -shared -fPIC`; app.config maps the DLL names here. */
 #include <stdint.h>
 #include <stdlib.h>
@@ -131,5 +133,16 @@ int DwmFlush(void) { return 0; }
 int DwmSetWindowAttribute(HANDLE hwnd, int attr, const void *value, int size) { return hwnd ? 0 : (int)0x80070006; }
 
 /* ---- kernel32 ---- */
-/* An unpackaged process: Windows answers APPMODEL_ERROR_NO_PACKAGE. */
-int GetCurrentPackageFullName(uint32_t *length, WCHAR *name) { if (length) *length = 0; return 15700; }
+/* An unpackaged process, as Windows answers it (APPMODEL_ERROR_NO_PACKAGE), unless
+ * STUB_PACKAGE_FULL_NAME names a package: then a packaged one, whose name is handed back as
+ * Windows does. Package names are plain ASCII, so each byte becomes one WCHAR. */
+int GetCurrentPackageFullName(uint32_t *length, WCHAR *name) {
+    const char *full = getenv("STUB_PACKAGE_FULL_NAME");
+    if (!full || !full[0]) { if (length) *length = 0; return 15700; }
+    if (!length) return 87;
+    uint32_t need = (uint32_t)strlen(full) + 1;  /* the terminating null counted */
+    if (!name || *length < need) { *length = need; return 122; }
+    for (uint32_t i = 0; i < need; i++) name[i] = (unsigned char)full[i];
+    *length = need;
+    return 0;
+}
