@@ -127,8 +127,8 @@ namespace Bradevex
                     if (n <= 0) break;
                     read += n;
                 }
-                using (MemoryStream ms = new MemoryStream(buf))
-                    return Image.FromStream(ms);
+                // GDI+ reads the stream for as long as the image lives, so it is left open.
+                return Image.FromStream(new MemoryStream(buf));
             }
         }
     }
