@@ -16,10 +16,10 @@ namespace Bradevex
         [STAThread]
         static void Main(string[] args)
         {
-            // 1b. Per-monitor v2 DPI, so the window grid lines up with every screen on its own scale.
+            // Per-monitor v2 DPI, so the window grid lines up with every screen on its own scale.
             try { if (!Native.SetProcessDpiAwarenessContext(Native.DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2)) Native.SetProcessDPIAware(); }
             catch (EntryPointNotFoundException) { Native.SetProcessDPIAware(); }
-            // 2. Visual styles, and GDI text rendering by default.
+            // Visual styles, and GDI text rendering by default.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Windows draws a dotted rectangle around every focused button, so a click leaves a
@@ -57,7 +57,7 @@ namespace Bradevex
             // the crash text is already localized.
             L.Init(lng);
 
-            // 3. Single-instance: a second launch just shows the running one.
+            // Single-instance: a second launch just shows the running one.
             bool newInstance;
             // The mutex stays held for the whole run because the using block wraps
             // Application.Run. The Local\ prefix limits single-instance to the current sign-in
