@@ -95,7 +95,7 @@ namespace Bradevex
             // The cue banner needs a window handle, so it is set once the handle exists; wParam 1
             // keeps it visible while the box has focus.
             HandleCreated += delegate { SendMessage(mail.Handle, EM_SETCUEBANNER, (IntPtr)1, L.T("Email, if you want a reply")); };
-            Layout2();
+            Arrange();
             SyncSend();
         }
 
@@ -110,7 +110,7 @@ namespace Bradevex
             return TextRenderer.MeasureText(s, f, new Size(w, 4096), TextFormatFlags.WordBreak).Height;
         }
 
-        private void Layout2()
+        private void Arrange()
         {
             int w = S(W) - S(PAD) * 2, x = S(PAD), y = S(PAD);
             int h = MH(head.Text, head.Font, w);
@@ -246,7 +246,7 @@ namespace Bradevex
             body.ReadOnly = mail.ReadOnly = true;
             send.Text = L.T("Sending…"); send.Enabled = false; send.Invalidate();
             copy.Visible = false;
-            Layout2();
+            Arrange();
             // The request runs off the UI thread so the window stays responsive for up to the
             // 20-second timeouts; Finish is marshalled back because it touches controls.
             ThreadPool.QueueUserWorkItem(delegate
@@ -319,7 +319,7 @@ namespace Bradevex
                 send.Text = L.T("Try again"); send.Enabled = body.Text.Trim().Length > 0;
             }
             send.Invalidate(); copy.Invalidate();
-            Layout2();
+            Arrange();
         }
 
         // ---------- the optional email address ----------------------------
@@ -354,7 +354,7 @@ namespace Bradevex
             // re-centred before the relayout.
             mail.SetBounds(S(12), (mailFrame.Height - mail.PreferredHeight) / 2,
                            mailFrame.Width - S(24), mail.PreferredHeight);
-            Layout2();
+            Arrange();
         }
 
         internal static string JsonText(string s)

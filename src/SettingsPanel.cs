@@ -34,12 +34,12 @@ namespace Bradevex {
             thumb = new ScrollThumb(col, dpi);
             Controls.Add(thumb);
             thumb.BringToFront();
-            Resize += delegate { Layout2(); Build(); };
-            Layout2();
+            Resize += delegate { Arrange(); Build(); };
+            Arrange();
             Build();
         }
 
-        void Layout2() {
+        void Arrange() {
             // The column is made wider by the system scrollbar's width, so that bar sits outside the visible area and only the thumb shows.
             int bar = SystemInformation.VerticalScrollBarWidth;
             // The column's width ends past the panel's right edge by the scrollbar's width, so the

@@ -104,8 +104,8 @@ namespace Bradevex
             close.Click += delegate { Close(); };
             Controls.Add(close); close.BringToFront();
 
-            head.Layout2(S(W));
-            plans.Layout2(S(W) - S(64));
+            head.Arrange(S(W));
+            plans.Arrange(S(W) - S(64));
 
             // The 22-pixel gap matches the one LayoutAt puts between the header and the plan list.
             naturalH = head.NaturalHeight + S(22) + plans.ContentHeight;
