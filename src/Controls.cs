@@ -193,8 +193,8 @@ namespace Bradevex
     }
 
     /// <summary>
-    /// A label painted with the same flags UpgradeModal.MH measures with, so the measured height
-    /// is the height the text takes.
+    /// A label painted with the same flags UpgradeModal.TextHeight measures with, so the measured
+    /// height is the height the text takes.
     /// </summary>
     class FlushLabel : Label
     {

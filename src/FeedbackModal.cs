@@ -104,7 +104,7 @@ namespace Bradevex
             Label l = new Label(); l.Text = s; l.Font = f; l.ForeColor = c;
             l.BackColor = Ui.Cream; l.AutoSize = false; Controls.Add(l); return l;
         }
-        private static int MH(string s, Font f, int w)
+        private static int TextHeight(string s, Font f, int w)
         {
             if (string.IsNullOrEmpty(s) || w < 1) return 0;
             return TextRenderer.MeasureText(s, f, new Size(w, 4096), TextFormatFlags.WordBreak).Height;
@@ -113,9 +113,9 @@ namespace Bradevex
         private void Arrange()
         {
             int w = S(W) - S(PAD) * 2, x = S(PAD), y = S(PAD);
-            int h = MH(head.Text, head.Font, w);
+            int h = TextHeight(head.Text, head.Font, w);
             head.SetBounds(x, y, w, h); y += h + S(8);
-            int sh = MH(sub.Text, sub.Font, w);
+            int sh = TextHeight(sub.Text, sub.Font, w);
             sub.SetBounds(x, y, w, sh); y += sh + S(16);
 
             frame.Visible = !sent;
@@ -130,7 +130,7 @@ namespace Bradevex
                 y += frame.Height + S(6);
                 // The counter row keeps its height even while hidden, so the layout does not jump
                 // when it appears at 3000 characters.
-                int ch = MH("Ag", count.Font, w);
+                int ch = TextHeight("Ag", count.Font, w);
                 count.SetBounds(x, y, w, ch); y += ch + S(10);
 
                 mailFrame.SetBounds(x, y, w, S(38));
@@ -138,11 +138,11 @@ namespace Bradevex
                 y += mailFrame.Height;
                 if (mailErr.Visible)
                 {
-                    int eh = MH(mailErr.Text, mailErr.Font, w);
+                    int eh = TextHeight(mailErr.Text, mailErr.Font, w);
                     mailErr.SetBounds(x, y + S(6), w, eh); y += S(6) + eh;
                 }
                 y += S(16);
-                int nh = MH(note.Text, note.Font, w);
+                int nh = TextHeight(note.Text, note.Font, w);
                 note.SetBounds(x, y, w, nh); y += nh + S(20);
             }
             else y += S(20);

@@ -117,7 +117,7 @@ namespace Bradevex
         private static void Open(string url)
         { try { Process.Start(url); } catch { } }
 
-        private Label KL(string s, Font f, Color c)
+        private Label KeyLabel(string s, Font f, Color c)
         {
             Label l = new FlushLabel();
             l.Text = s; l.Font = f; l.ForeColor = c; l.BackColor = Paper.White;
@@ -136,9 +136,9 @@ namespace Bradevex
             back.Click += delegate { keyView = false; Sync(); };
             keyPanel.Controls.Add(back);
 
-            kHead = KL(L.T("Paste your key."), Paper.SerifSemi(34f, dpi), Paper.Ink);
-            kSub = KL(L.T("It's in the email from your purchase."), Paper.Sans(14.5f, dpi), Paper.Mute);
-            kLabel = KL(L.T("License key"), Paper.Sans(13f, dpi), Paper.Mute);
+            kHead = KeyLabel(L.T("Paste your key."), Paper.SerifSemi(34f, dpi), Paper.Ink);
+            kSub = KeyLabel(L.T("It's in the email from your purchase."), Paper.Sans(14.5f, dpi), Paper.Mute);
+            kLabel = KeyLabel(L.T("License key"), Paper.Sans(13f, dpi), Paper.Mute);
 
             frame = new FieldBorder();
             keyPanel.Controls.Add(frame);
@@ -153,7 +153,7 @@ namespace Bradevex
             // has focus.
             HandleCreated += delegate { SendMessage(field.Handle, EM_SETCUEBANNER, (IntPtr)1, "XXXX-XXXX-XXXX-XXXX"); };
 
-            kMsg = KL("", Paper.Sans(13.5f, dpi), Ui.Red);
+            kMsg = KeyLabel("", Paper.Sans(13.5f, dpi), Ui.Red);
 
             kGo = new FlatButton(L.T("Activate"), true);
             kGo.Accent = true;
@@ -167,7 +167,7 @@ namespace Bradevex
             keyPanel.Controls.Add(kBuy);
         }
 
-        private static int MH(string s, Font f, int w)
+        private static int TextHeight(string s, Font f, int w)
         {
             // Returns 0 for empty text or no width; 4096 is just a height cap for wrapping.
             if (string.IsNullOrEmpty(s) || w < 1) return 0;
@@ -202,7 +202,7 @@ namespace Bradevex
             int col = S(470);
             int x = (S(W) - col) / 2;
             int y = S(72);
-            int rh = MH(kHead.Text, kHead.Font, col);
+            int rh = TextHeight(kHead.Text, kHead.Font, col);
             kHead.SetBounds(x, y, col, rh);
             // Single-line height of the heading font, used to centre the back button on the
             // heading's first line, plus a 3-pixel nudge.
@@ -211,14 +211,14 @@ namespace Bradevex
             back.Location = new Point(x - S(52), y + (lineH - back.Height) / 2 + S(3));
             y += rh + S(8);
 
-            int sh = MH(kSub.Text, kSub.Font, col);
+            int sh = TextHeight(kSub.Text, kSub.Font, col);
             kSub.SetBounds(x, y, col, sh);
             y += sh;
             // Once activation is done the label and field are gone and the rest moves up.
             if (!done)
             {
                 y += S(28);
-                int lbh = MH(kLabel.Text, kLabel.Font, col);
+                int lbh = TextHeight(kLabel.Text, kLabel.Font, col);
                 kLabel.SetBounds(x, y, col, lbh);
                 y += lbh + S(6);
 
@@ -232,7 +232,7 @@ namespace Bradevex
             y += S(44) + S(8);
 
             int bw;
-            using (Graphics G = CreateGraphics()) { bw = kGo.Measure(G).Width + S(24); }
+            using (Graphics g = CreateGraphics()) { bw = kGo.Measure(g).Width + S(24); }
             kGo.SetBounds(x, y, bw, S(40));
 
             Size bu = kBuy.Measure();
