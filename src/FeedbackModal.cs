@@ -276,7 +276,7 @@ namespace Bradevex
                 rq.ContentType = "application/json";
                 rq.Accept = "application/json";
                 rq.Timeout = 20000; rq.ReadWriteTimeout = 20000;
-                rq.UserAgent = "Bradevex/1.1.1";
+                rq.UserAgent = "Bradevex/" + UpdateCheck.BuildId;
                 byte[] b = Encoding.UTF8.GetBytes(json);
                 rq.ContentLength = b.Length;
                 using (Stream s = rq.GetRequestStream()) s.Write(b, 0, b.Length);

@@ -944,7 +944,7 @@ namespace Bradevex {
         }
         int AddVersion(Panel p, int y) {
             Label l = new Label();
-            l.Text = L.F("You're running {0} {1}", "Bradevex", "1.1.1");
+            l.Text = L.F("You're running {0} {1}", "Bradevex", UpdateCheck.BuildId);
             l.Font = Ui.Body;
             l.AutoSize = false;
             l.Size = new Size(colW - Scale(220), Scale(24));

@@ -364,7 +364,7 @@ namespace Bradevex
             ApplyRegion();
 
             // The backdrop is sized for the taller view so it covers both without being rebuilt.
-            backdrop = new ModalBackdrop(Width, Math.Max(pitchH, KeyHeight()), S(16), S(60), S(24), 0.25f, hide);
+            backdrop = new ModalBackdrop(Width, Math.Max(pitchH, KeyHeight()), S(RADIUS), S(60), S(24), 0.25f, hide);
             backdrop.Show(Owner);
             FollowBackdrop();
             loaded = true;
@@ -541,9 +541,8 @@ namespace Bradevex
             };
             slow.Start();
 
-            License.Activate(key, delegate(License.Outcome o)
+            License.Activate(key, delegate(License.Outcome outcome)
             {
-                var outcome = o;
                 // The callback may come from another thread after the dialog has closed. It is
                 // skipped once disposed; otherwise the work is marshalled to the UI thread.
                 if (IsDisposed) return;
