@@ -167,7 +167,7 @@ namespace Bradevex
             keyPanel.Controls.Add(kBuy);
         }
 
-        private static int TextHeight(string s, Font f, int w)
+        internal static int TextHeight(string s, Font f, int w)
         {
             // Returns 0 for empty text or no width; 4096 is just a height cap for wrapping.
             if (string.IsNullOrEmpty(s) || w < 1) return 0;
